@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
@@ -25,7 +26,7 @@ namespace mdt
         protected void btn_UpdatePDQSoftwareList_Click(object sender, EventArgs e)
         {
             string connectionstring;
-            connectionstring = "Data Source=sqlserver.example;Initial Catalog=MDT ;User ID=MDTConnect;Password=YOUR_PASSWORD";
+            connectionstring = ConfigurationManager.ConnectionStrings["MDT"].ConnectionString;
             SqlConnection cnn = new SqlConnection(connectionstring);
             cnn.Open();
             SqlCommand command;

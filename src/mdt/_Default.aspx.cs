@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Text.RegularExpressions;
 using System.Collections.ObjectModel;
@@ -67,7 +68,7 @@ namespace mdt
             // Load list value from PDQSoftwareList th txt_SoftwareList.Text
 
             string connectionstring;
-            connectionstring = "Data Source=sqlserver.example;Initial Catalog=MDT ;User ID=MDTConnect;Password=YOUR_PASSWORD";
+            connectionstring = ConfigurationManager.ConnectionStrings["MDT"].ConnectionString;
             SqlConnection cnn = new SqlConnection(connectionstring);
             cnn.Open();
             SqlCommand command;
@@ -104,7 +105,7 @@ namespace mdt
         protected void ListButton_Click(object sender, EventArgs e)
         {
             string connectionstring;
-            connectionstring = "Data Source=sqlserver.example;Initial Catalog=MDT ;User ID=MDTConnect;Password=YOUR_PASSWORD";
+            connectionstring = ConfigurationManager.ConnectionStrings["MDT"].ConnectionString;
             SqlConnection cnn = new SqlConnection(connectionstring);
             cnn.Open();
             SqlCommand command;
@@ -170,11 +171,10 @@ namespace mdt
                     reader.Close();
                     command.Dispose();
 
-                    GridView1.DataSource = dt1;
-                    GridView1.DataBind();
-
                 }
             }
+            GridView1.DataSource = dt1;
+            GridView1.DataBind();
             ps_GetDevice.Dispose();
             returnCollection_Get.Clear();
             cnn.Close();
@@ -204,7 +204,7 @@ namespace mdt
 
             // DB Connection
             string connectionstring;
-            connectionstring = "Data Source=sqlserver.example;Initial Catalog=MDT ;User ID=MDTConnect;Password=YOUR_PASSWORD";
+            connectionstring = ConfigurationManager.ConnectionStrings["MDT"].ConnectionString;
             SqlConnection cnn = new SqlConnection(connectionstring);
             cnn.Open();
 
@@ -372,7 +372,7 @@ namespace mdt
             TextBox1.Text = MacAddress1;
 
             string connectionstring;
-            connectionstring = "Data Source=sqlserver.example;Initial Catalog=MDT ;User ID=MDTConnect;Password=YOUR_PASSWORD";
+            connectionstring = ConfigurationManager.ConnectionStrings["MDT"].ConnectionString;
             SqlConnection cnn = new SqlConnection(connectionstring);
             cnn.Open();
             SqlCommand command;

@@ -1,0 +1,2 @@
+<%@ Control Language="C#" Inherits="mdt.ViewSwitcher" %>
+<p><%: CurrentView %> view | <a href="<%: SwitchUrl %>">Switch to <%: AlternateView %></a></p>

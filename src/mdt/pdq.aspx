@@ -1,0 +1,4 @@
+<%@ Page Language="C#" MasterPageFile="~/Site.Master" Inherits="mdt.PdqInventoryPage" %>
+<asp:Content ContentPlaceHolderID="MainContent" runat="server">
+    <h2>PDQ Inventory</h2>
+</asp:Content>
