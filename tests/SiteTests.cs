@@ -119,6 +119,23 @@ public class SiteTests
     }
 
     [Fact]
+    public async Task UpdatePdqComputerListShowsExactlyPdqsComputersOnThePdqPage()
+    {
+        Dictionary<string, string> button = new Dictionary<string, string> { ["btn_UpdatePDQComputerList"] = "Update PDQ Computer List" };
+        File.WriteAllLines(Path.Combine(Data, "pdq-computers.txt"), new[] { "D60001-PDQ0001", "L60002-PDQ0002" });
+        await PostBack("Contact", await client.GetStringAsync("Contact"), button);
+        File.WriteAllLines(Path.Combine(Data, "pdq-computers.txt"), new[] { "L60002-PDQ0002", "VM-600000000003" });
+
+        Assert.Matches("<td>D60001-PDQ0001</td>\\s*</tr><tr>\\s*<td>L60002-PDQ0002</td>\\s*</tr>\\s*</table>", await client.GetStringAsync("pdq"));
+
+        await PostBack("Contact", await client.GetStringAsync("Contact"), button);
+        string page = await client.GetStringAsync("pdq");
+
+        Assert.DoesNotContain("D60001-PDQ0001", page);
+        Assert.Matches("<td>L60002-PDQ0002</td>\\s*</tr><tr>\\s*<td>VM-600000000003</td>\\s*</tr>\\s*</table>", page);
+    }
+
+    [Fact]
     public async Task ViewSwitcherSwitchesToTheMobileMasterAndBack()
     {
         string page = await client.GetStringAsync("Contact");

@@ -92,6 +92,39 @@ namespace mdt
 
         protected void btn_UpdatePDQComputerList_Click(object sender, EventArgs e)
         {
+            string connectionstring;
+            connectionstring = ConfigurationManager.ConnectionStrings["MDT"].ConnectionString;
+            SqlConnection cnn = new SqlConnection(connectionstring);
+            cnn.Open();
+
+            // 1). Delete PDQComputer List Table
+            SqlCommand command = new SqlCommand("DELETE [dbo].[PDQComputerList]", cnn);
+            command.ExecuteNonQuery();
+            command.Dispose();
+
+            // 2). Get the computer list using Powershell Scripting
+            PowerShell ps = PowerShell.Create();
+            ps.Commands.AddScript("C:\\CustomScript\\Get-PDQComputer.ps1");
+            StringBuilder returnCollection_JSON = new StringBuilder();
+            foreach (PSObject outputItem in ps.Invoke())
+            {
+                returnCollection_JSON.Append(outputItem.BaseObject.ToString());
+            }
+
+            // 3). Add one row a computer name
+            foreach (var word in returnCollection_JSON.ToString().Split(','))
+            {
+                if (word != "")
+                {
+                    command = new SqlCommand("INSERT INTO [dbo].[PDQComputerList] ( [ComputerName] ) VALUES ( @ComputerName )", cnn);
+                    command.Parameters.AddWithValue("@ComputerName", word);
+                    command.ExecuteNonQuery();
+                    command.Dispose();
+                }
+            }
+
+            ps.Dispose();
+            cnn.Close();
         }
     }
 }

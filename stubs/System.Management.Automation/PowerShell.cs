@@ -65,6 +65,9 @@ namespace System.Management.Automation
                     case "Get-PDQSoftware.ps1":
                         output.Add(new PSObject(string.Join(",", Read("pdq-software.txt"))));
                         break;
+                    case "Get-PDQComputer.ps1":
+                        output.Add(new PSObject(string.Join(",", Read("pdq-computers.txt"))));
+                        break;
                     default:
                         throw new InvalidOperationException("The script '" + command.CommandText + "' was not found.");
                 }

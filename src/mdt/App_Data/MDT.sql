@@ -15,3 +15,7 @@ CREATE TABLE [dbo].[PDQSoftwareList] (
     [Type] NVARCHAR(50) NOT NULL,
     [Enable] NVARCHAR(1) NULL
 );
+
+CREATE TABLE [dbo].[PDQComputerList] (
+    [ComputerName] NVARCHAR(255) NOT NULL
+);
