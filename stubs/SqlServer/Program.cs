@@ -150,9 +150,14 @@ static void Run(SqliteConnection db, BinaryWriter w, byte[] collation, string sq
                 w.Write((byte)0xD1);
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
+                    if (reader.IsDBNull(i))
+                    {
+                        w.Write((ushort)0xFFFF);
+                        continue;
+                    }
                     byte[] value = Encoding.Unicode.GetBytes(reader.GetValue(i).ToString());
-                    w.Write(reader.IsDBNull(i) ? (ushort)0xFFFF : (ushort)value.Length);
-                    w.Write(reader.IsDBNull(i) ? new byte[0] : value);
+                    w.Write((ushort)value.Length);
+                    w.Write(value);
                 }
             }
         }
