@@ -64,6 +64,15 @@ public class SiteTests
         Assert.Contains("20-00-00-00-00-01", File.ReadAllLines(Path.Combine(Data, "wds.txt")));
         Assert.DoesNotContain("value=", Field(page, "txt_Barcode").Value);
         Assert.DoesNotContain("value=", Field(page, "txt_MacAddress").Value);
+
+        // A WDS that never pre-stages the device: the page stops waiting and says so
+        string[] prestaged = File.ReadAllLines(Path.Combine(Data, "wds.txt"));
+        File.Delete(Path.Combine(Data, "wds.txt"));
+        File.CreateSymbolicLink(Path.Combine(Data, "wds.txt"), "/dev/null");
+        page = await Add("12346", "ABCDEF2", "20-00-00-00-00-02");
+        File.Delete(Path.Combine(Data, "wds.txt"));
+        File.WriteAllLines(Path.Combine(Data, "wds.txt"), prestaged);
+        Assert.Contains("text: 'D12346-ABCDEF2 has been added, but WDS has not pre-staged it'", page);
     }
 
     [Fact]

@@ -313,7 +313,8 @@ namespace mdt
 
                                 // 5). Get again Mac Address list and process
                                 int done = 0;
-                                while (done == 0)
+                                int tries = 0;
+                                while (done == 0 && tries++ < 15)
                                 {
                                     Thread.Sleep(2000);
                                     // a). get Mac Address
@@ -340,6 +341,7 @@ namespace mdt
 
                                 // 6).Reset the text box
                                 string registerScript2 = "<script>Swal.fire({icon: 'success', title: 'Added', text: '" + HttpUtility.JavaScriptStringEncode(ComputerName) + " has been added'});</script>";
+                                if (done == 0) { registerScript2 = "<script>Swal.fire({icon: 'error', title: 'Error', text: '" + HttpUtility.JavaScriptStringEncode(ComputerName) + " has been added, but WDS has not pre-staged it'});</script>"; }
                                 Page.ClientScript.RegisterStartupScript(GetType(),
                                 "Added",
                                 registerScript2);
@@ -350,6 +352,7 @@ namespace mdt
                     }
                 }
             }
+            cnn.Close();
         }
 
         protected void ResetButton_Click(object sender, EventArgs e)
