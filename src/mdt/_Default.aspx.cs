@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Text.RegularExpressions;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
-using System.Text;
 using System.Threading;
 using System.Web;
 using System.Web.UI.WebControls;
@@ -132,8 +131,6 @@ namespace mdt
 
             if (returnCollection_Get.Count > 0)
             {
-                StringBuilder returnCollection_JSON = new StringBuilder();
-
                 foreach (PSObject outputItem in returnCollection_Get)
                 {
                     sql = "SELECT COMPUTERNAME, SERIALNUMBER, MACADDRESS1, MODEL, TYPE, BUNDLESOFTWARE, ACTIVATION, Enable FROM MDTApprovalList WHERE MACADDRESS1 = @MacAddress ORDER BY COMPUTERNAME";
@@ -186,8 +183,8 @@ namespace mdt
             string s_barcode = txt_Barcode.Text;
             string s_ServiceTag =  txt_ServiceTag.Text.ToUpper();
             string s_MacAddress = txt_MacAddress.Text.ToUpper();
-            string s_Model = lst_Model.SelectedValue.ToString();
-            string s_Type = lst_Type.SelectedValue.ToString();
+            string s_Model = lst_Model.SelectedValue;
+            string s_Type = lst_Type.SelectedValue;
             string s_Software = "";
             string s_Activation = "";
 
@@ -324,8 +321,6 @@ namespace mdt
 
                                     if (returnCollection_Get.Count > 0)
                                     {
-                                        StringBuilder returnCollection_JSON = new StringBuilder();
-
                                         foreach (PSObject outputItem in returnCollection_Get)
                                         {
                                             if (s_MacAddress == outputItem.Properties["DeviceName"].Value.ToString())
