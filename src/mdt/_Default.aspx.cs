@@ -224,7 +224,7 @@ namespace mdt
                 }
                 else
                 {
-                    Regex regex_Mac = new Regex(@"^[0-9a-fA-F]{2}(((-[0-9a-fA-F]{2}){5})|((-[0-9a-fA-F]{2}){5}))$");
+                    Regex regex_Mac = new Regex(@"^[0-9a-fA-F]{2}(-[0-9a-fA-F]{2}){5}$");
                     if (!(regex_Mac.IsMatch(s_MacAddress)) || s_MacAddress == "")
                     {
                         Page.ClientScript.RegisterStartupScript(GetType(),
