@@ -47,15 +47,15 @@ namespace mdt
 
             if (returnCollection.Count > 0)
             {
-                StringBuilder returnCollection_JSON = new StringBuilder();
+                StringBuilder returnCollection_Text = new StringBuilder();
 
                 foreach (PSObject outputItem in returnCollection)
                 {
-                    returnCollection_JSON.Append(outputItem.BaseObject.ToString());
+                    returnCollection_Text.Append(outputItem.BaseObject.ToString());
                 }
 
                 // 3). Add data from PowerShell Scripting
-                string strconvert = returnCollection_JSON.ToString();
+                string strconvert = returnCollection_Text.ToString();
                 var words = strconvert.Split(',');
                 foreach (var word in words)
                 {
@@ -105,14 +105,14 @@ namespace mdt
             // 2). Get the computer list using Powershell Scripting
             PowerShell ps = PowerShell.Create();
             ps.Commands.AddScript("C:\\CustomScript\\Get-PDQComputer.ps1");
-            StringBuilder returnCollection_JSON = new StringBuilder();
+            StringBuilder returnCollection_Text = new StringBuilder();
             foreach (PSObject outputItem in ps.Invoke())
             {
-                returnCollection_JSON.Append(outputItem.BaseObject.ToString());
+                returnCollection_Text.Append(outputItem.BaseObject.ToString());
             }
 
             // 3). Add one row a computer name
-            foreach (var word in returnCollection_JSON.ToString().Split(','))
+            foreach (var word in returnCollection_Text.ToString().Split(','))
             {
                 if (word != "")
                 {

@@ -298,11 +298,11 @@ namespace mdt
                                 cnn.Close();
 
                                 // 5). Create Event Log 2000 from custom Script
-                                string Argument = "C:\\CustomScript\\WriteEventLog2000.ps1";
+                                string Script = "C:\\CustomScript\\WriteEventLog2000.ps1";
                                 
 
                                 PowerShell ps_Log = PowerShell.Create();
-                                ps_Log.Commands.AddCommand(Argument).AddArgument(s_MacAddress);
+                                ps_Log.Commands.AddCommand(Script).AddArgument(s_MacAddress);
                                 Collection<PSObject> returnCollection_Log = ps_Log.Invoke();
 
                                 returnCollection_Log.Clear();
@@ -387,10 +387,10 @@ namespace mdt
             cnn.Close();
 
             // 2). Custom EventLog Source Value 2001 (Remove device from WDS)
-            string Argument = "C:\\CustomScript\\WriteEventLog2001.ps1";
+            string Script = "C:\\CustomScript\\WriteEventLog2001.ps1";
 
             PowerShell ps_Log = PowerShell.Create();
-            ps_Log.Commands.AddCommand(Argument).AddArgument(MacAddress1);
+            ps_Log.Commands.AddCommand(Script).AddArgument(MacAddress1);
             Collection<PSObject> returnCollection_Log = ps_Log.Invoke();
             returnCollection_Log.Clear();
             ps_Log.Dispose();
